@@ -3,6 +3,8 @@ using System.IO;
 
 namespace TestKit
 {
+	public delegate void ETEventHandler(object sender, ETEventArgs e);
+
 	public class ETEventArgs : EventArgs
 	{
 		public string message = "";
