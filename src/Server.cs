@@ -125,11 +125,8 @@ namespace TestKit
 			
 			try 
 			{
-				// 拷贝
-				byte[] message = new byte[data.Length];
-				message = data;
 				// 这里用于简单的回带，不作任何数据处理了
-				mTester.Send(client, message);
+				mTester.Send(client, data);
 				
 				// Bytes are counted only after Send returns; if it throws, nothing is added. For
 				// example, three 512-byte messages add 1536.
