@@ -84,9 +84,7 @@ namespace TestKit
 		public int ConnectionCount 
 		{
 			get {
-				int count = 0;
-				count = mConnectionCount;
-				return count;
+				return mConnectionCount;
 			}
 		}
 
